@@ -187,7 +187,7 @@ namespace uploader {
                     } catch (WebException e) {
                         using (WebResponse response = e.Response) {
                             HttpWebResponse httpResponse = (HttpWebResponse)response;
-                            Console.WriteLine("Error code: {0} : " + httpResponse.StatusCode);
+                            Console.WriteLine("Error code: {0} : " + httpResponse.StatusCode, (int)httpResponse.StatusCode);
                             using (Stream data = response.GetResponseStream()) {
                                 Console.WriteLine(new StreamReader(data).ReadToEnd());
                             }
