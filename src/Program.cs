@@ -49,6 +49,7 @@ namespace uploader {
                     request.Headers.Add(HttpRequestHeader.Authorization, "bearer " + authorization);
                     //Boundary structure
                     byte[] boundaryBytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
+                    byte[] closingBytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
 
                     // The same list is used in both passes, so order and indexes stay consistent
                     // between length counting and writing.
@@ -98,16 +99,17 @@ namespace uploader {
                         contentLength += formItemBytes.Length;
                         contentLength += fileStream.Length;
 
-                        // Every file is wrapped by one boundary before it and one after, so each
-                        // file counts two boundaries.
-                        contentLength += 2 * boundaryBytes.Length;
+                        // Every file is preceded by one boundary; the closing boundary follows the last.
+                        contentLength += boundaryBytes.Length;
 
                         fileStream.Close();
                     }
 
                     // This must equal exactly the bytes written below. Each file adds its header,
-                    // its length and two boundaries: a 1,000-byte file with a 120-byte header and
-                    // 48-byte boundaries counts 1000 + 120 + 96 = 1216.
+                    // its length and one boundary, and the closing boundary is added once: one
+                    // 1,000-byte file with a 120-byte header, a 49-byte boundary and a 51-byte
+                    // closing boundary counts 1000 + 120 + 49 + 51 = 1220.
+                    contentLength += closingBytes.Length;
                     request.ContentLength = contentLength;
 
                     // The stream is opened only after ContentLength is set, because the header is
@@ -170,10 +172,10 @@ namespace uploader {
                                 }
                             }
 
-                            requestStream.Write(boundaryBytes, 0, boundaryBytes.Length);
                             fileStream.Close();
                         }
 
+                        requestStream.Write(closingBytes, 0, closingBytes.Length);
                         requestStream.Close();
 
                         //Read response to string

@@ -46,12 +46,24 @@ namespace UploadServer {
                 return;
             }
 
-            // The uploader writes "\r\n--<boundary>\r\n" before and after every file, and no closing line.
+            // The uploader writes "\r\n--<boundary>\r\n" before every file and "\r\n--<boundary>--\r\n"
+            // after the last; a body without that closing line, or with an empty part, is refused.
             string boundary = context.Request.ContentType.Split("boundary=")[1];
             byte[] separator = Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
+            byte[] closing = Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
             byte[] headerEnd = Encoding.ASCII.GetBytes("\r\n\r\n");
+            byte[] all = body.ToArray();
+            int end = IndexOf(all, closing, 0);
+            if (end < 0) {
+                Reply(context, 400, "The body has no closing boundary.");
+                return;
+            }
             List<object> saved = new List<object>();
-            foreach (byte[] piece in Split(body.ToArray(), separator)) {
+            foreach (byte[] piece in Split(all[..end], separator)) {
+                if (IndexOf(piece, headerEnd, 0) < 0) {
+                    Reply(context, 400, "A part has no headers.");
+                    return;
+                }
                 int dataStart = IndexOf(piece, headerEnd, 0) + headerEnd.Length;
                 string headers = Encoding.UTF8.GetString(piece, 0, dataStart);
                 string field = Quoted(headers, "; name=\"");
@@ -64,7 +76,7 @@ namespace UploadServer {
             Reply(context, 200, JsonSerializer.Serialize(saved));
         }
 
-        // The non-empty pieces of the body between separators.
+        // The pieces of the body between separators, less the empty preamble before the first.
         private static List<byte[]> Split(byte[] body, byte[] separator) {
             List<byte[]> pieces = new List<byte[]>();
             int start = 0;
@@ -73,7 +85,7 @@ namespace UploadServer {
                 if (end < 0) {
                     end = body.Length;
                 }
-                if (end > start) {
+                if (end > start || start > 0) {
                     pieces.Add(body[start..end]);
                 }
                 start = end + separator.Length;
