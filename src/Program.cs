@@ -186,7 +186,7 @@ namespace uploader {
                         // The status file is written only when the server replies with success.
                         // Error replies go to the console instead.
                         File.WriteAllText(uploadStatus, responseContent);
-                    } catch (WebException e) {
+                    } catch (WebException e) when (e.Response != null) {
                         using (WebResponse response = e.Response) {
                             HttpWebResponse httpResponse = (HttpWebResponse)response;
                             Console.WriteLine("Error code: {0} : " + httpResponse.StatusCode, (int)httpResponse.StatusCode);

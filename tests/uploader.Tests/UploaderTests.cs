@@ -119,7 +119,7 @@ namespace uploader.Tests {
 
             string output = RunUploader(FreeLoopbackUrl(), folder, "secret", status);
 
-            Assert.Contains(Lines(output), line => line.StartsWith("Exception : Uploading :"));
+            Assert.Contains(Lines(output), line => line.StartsWith("Exception : Uploading : Connection refused"));
             Assert.False(File.Exists(status));
         }
 
