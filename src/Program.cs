@@ -56,7 +56,7 @@ namespace uploader {
                     List<string> filesAdded = allDirectoryFiles.ToList<string>();
 
                     //Header given for each file. (file.IndexOf(fileName.ToString()) is so index is added to each field name)
-                    string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\n Content-Type: application/octet-stream\r\n\r\n";
+                    string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: application/octet-stream\r\n\r\n";
 
                     //Compute content length of stream
                     long contentLength = 0;
