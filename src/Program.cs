@@ -114,7 +114,7 @@ namespace uploader {
 
                     // The stream is opened only after ContentLength is set, because the header is
                     // fixed once writing starts.
-                    Stream requestStream = request.GetRequestStream();
+                    using Stream requestStream = request.GetRequestStream();
 
                     float oldPercent = 0f;
                     try {
@@ -147,7 +147,7 @@ namespace uploader {
 
                             byte[] formItemBytes = System.Text.Encoding.UTF8.GetBytes(string.Format(headerTemplate, "file" + filesAdded.IndexOf(fileName.ToString()), fileNameString));
                             requestStream.Write(formItemBytes, 0, formItemBytes.Length);
-                            FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
+                            using FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
 
                             int bytesRead = 0;
                             long totalLength = 0;
