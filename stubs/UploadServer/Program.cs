@@ -60,11 +60,12 @@ namespace UploadServer {
             }
             List<object> saved = new List<object>();
             foreach (byte[] piece in Split(all[..end], separator)) {
-                if (IndexOf(piece, headerEnd, 0) < 0) {
+                int headersLength = IndexOf(piece, headerEnd, 0);
+                if (headersLength < 0) {
                     Reply(context, 400, "A part has no headers.");
                     return;
                 }
-                int dataStart = IndexOf(piece, headerEnd, 0) + headerEnd.Length;
+                int dataStart = headersLength + headerEnd.Length;
                 string headers = Encoding.UTF8.GetString(piece, 0, dataStart);
                 string field = Quoted(headers, "; name=\"");
                 string fileName = Quoted(headers, "; filename=\"");
