@@ -55,7 +55,7 @@ namespace uploader {
                     // between length counting and writing.
                     List<string> filesAdded = allDirectoryFiles.ToList<string>();
 
-                    //Header given for each file. (file.IndexOf(fileName.ToString()) is so index is added to each field name)
+                    //Header given for each file. (filesAdded.IndexOf(fileName) is so index is added to each field name)
                     string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: application/octet-stream\r\n\r\n";
 
                     //Compute content length of stream
@@ -93,7 +93,7 @@ namespace uploader {
 
                         // Field names follow list position (file0, file1, and so on). GetFiles
                         // returns each path once, so each index is distinct.
-                        byte[] formItemBytes = System.Text.Encoding.UTF8.GetBytes(string.Format(headerTemplate, "file" + filesAdded.IndexOf(fileName.ToString()), fileNameString));
+                        byte[] formItemBytes = System.Text.Encoding.UTF8.GetBytes(string.Format(headerTemplate, "file" + filesAdded.IndexOf(fileName), fileNameString));
 
                         FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
                         contentLength += formItemBytes.Length;
@@ -145,7 +145,7 @@ namespace uploader {
                                 fileNameString += ".skp";
                             }
 
-                            byte[] formItemBytes = System.Text.Encoding.UTF8.GetBytes(string.Format(headerTemplate, "file" + filesAdded.IndexOf(fileName.ToString()), fileNameString));
+                            byte[] formItemBytes = System.Text.Encoding.UTF8.GetBytes(string.Format(headerTemplate, "file" + filesAdded.IndexOf(fileName), fileNameString));
                             requestStream.Write(formItemBytes, 0, formItemBytes.Length);
                             using FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
 
